@@ -6,7 +6,24 @@ namespace NinjaTrader.NinjaScript.AddOns
 	/// <summary>
 	/// The phase the reconnect policy believes the connection to be in.
 	/// </summary>
-	internal enum KeeperPhase { Unknown, Up, Lost, Trying, Waiting, Stopped, Idle }
+	internal enum KeeperPhase { Unknown, Up, Lost, Trying, Waiting, Stopped, Idle, Connecting }
+
+	/// <summary>
+	/// The connection's state as the policy reads it from NinjaTrader's status.
+	/// </summary>
+	internal enum LinkState { Unknown, Connected, Connecting, Lost, Disconnecting, Disconnected }
+
+	/// <summary>
+	/// Why the connection went down, mildest first. The policy keeps the greatest one seen, so an
+	/// unknown code cannot hide a network fault, neither can hide a refused login, and nothing hides
+	/// a cancelled login.
+	/// </summary>
+	internal enum LinkError { None, Other, Network, Panic, Login, Abort }
+
+	/// <summary>
+	/// What the policy asks the add-on to do to the connection next.
+	/// </summary>
+	internal enum KeeperAction { None, Connect, Disconnect }
 
 	/// <summary>
 	/// The whole decision: which state the add-on believes itself to be in, why, and when it
