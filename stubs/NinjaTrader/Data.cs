@@ -2,8 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using NinjaTrader.Cbi;
+using NinjaTrader.Core;
 
 namespace NinjaTrader.Data
 {
@@ -100,7 +100,7 @@ namespace NinjaTrader.Data
 		/// <summary>Answers on another thread with the minute bars that end in the range, then keeps them updated until Dispose.</summary>
 		public void Request(Action<BarsRequest, ErrorCode, string> callback)
 		{
-			ThreadPool.QueueUserWorkItem(_ =>
+			Globals.RandomDispatcher.InvokeAsync(() =>
 			{
 				lock (instrument.Bars)
 				{
