@@ -1245,8 +1245,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// is removed in finally.
 				EventHandler<OrderEventArgs> watch = (sender, change) =>
 				{
-					// EndsWith matches all four name prefixes of this client id.
-					if (change.OrderState == OrderState.Rejected && change.Order != null && change.Order.Name != null && change.Order.Name.EndsWith(clientId, StringComparison.Ordinal))
+					// Only this client id's four names match, not another trade's id that ends with it.
+					if (change.OrderState == OrderState.Rejected && change.Order != null && new string[] { "E:", "S:", "T:", "X:" }.Any(prefix => change.Order.Name == prefix + clientId))
 						rejection = change.Error + ": " + change.Comment;
 				};
 				account.OrderUpdate += watch;
@@ -1367,7 +1367,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string rejection = null;
 				EventHandler<OrderEventArgs> watch = (sender, change) =>
 				{
-					if (change.OrderState == OrderState.Rejected && change.Order != null && change.Order.Name != null && change.Order.Name.EndsWith(clientId, StringComparison.Ordinal))
+					if (change.OrderState == OrderState.Rejected && change.Order != null && new string[] { "E:", "S:", "T:", "X:" }.Any(prefix => change.Order.Name == prefix + clientId))
 						rejection = change.Error + ": " + change.Comment;
 				};
 				account.OrderUpdate += watch;
