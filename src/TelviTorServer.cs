@@ -1245,8 +1245,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// is removed in finally.
 				EventHandler<OrderEventArgs> watch = (sender, change) =>
 				{
-					// Only this client id's four names match, not another trade's id that ends with it.
-					if (change.OrderState == OrderState.Rejected && change.Order != null && new string[] { "E:", "S:", "T:", "X:" }.Any(prefix => change.Order.Name == prefix + clientId))
+					// One of the engine's names for exactly this client id, not another trade's id that ends
+					// with it.
+					if (change.OrderState == OrderState.Rejected && change.Order != null && DalledorStrategyNames.IsDalledors(change.Order.Name, null, null) && change.Order.Name.Substring(2) == clientId)
 						rejection = change.Error + ": " + change.Comment;
 				};
 				account.OrderUpdate += watch;
@@ -1367,7 +1368,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				string rejection = null;
 				EventHandler<OrderEventArgs> watch = (sender, change) =>
 				{
-					if (change.OrderState == OrderState.Rejected && change.Order != null && new string[] { "E:", "S:", "T:", "X:" }.Any(prefix => change.Order.Name == prefix + clientId))
+					if (change.OrderState == OrderState.Rejected && change.Order != null && DalledorStrategyNames.IsDalledors(change.Order.Name, null, null) && change.Order.Name.Substring(2) == clientId)
 						rejection = change.Error + ": " + change.Comment;
 				};
 				account.OrderUpdate += watch;
