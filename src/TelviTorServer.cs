@@ -33,6 +33,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		// A series silent for this long is reopened on the next request.
 		private const double StaleSeconds = 150;
 		private const int MaxQuantity = 20;
+		private const int MaxClientIdLength = 40;
 		/// <summary>
 		/// Must stay the same string in every copy, or a new copy cannot find and stop the running
 		/// one.
@@ -1207,7 +1208,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			double stop = Number(request, "stop");
 			double target = Number(request, "target");
 
-			if (string.IsNullOrEmpty(clientId) || clientId.Length > HistoryMaxDays) return Fail("client_id must be 1 to 40 characters");
+			if (string.IsNullOrEmpty(clientId) || clientId.Length > MaxClientIdLength) return Fail("client_id must be 1 to 40 characters");
 			if (side != "long" && side != "short") return Fail("side must be long or short");
 			// NaN, fractions and values outside 1..MaxQuantity are refused, so the later int cast
 			// is exact. Example: 2.5 fails the floor test and 21 fails the range.
@@ -1337,7 +1338,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			double target = Number(request, "target");
 			double cancelAt = Number(request, "cancel_at");
 
-			if (string.IsNullOrEmpty(clientId) || clientId.Length > HistoryMaxDays) return Fail("client_id must be 1 to 40 characters");
+			if (string.IsNullOrEmpty(clientId) || clientId.Length > MaxClientIdLength) return Fail("client_id must be 1 to 40 characters");
 			if (side != "long" && side != "short") return Fail("side must be long or short");
 			if (double.IsNaN(quantity) || quantity != Math.Floor(quantity) || quantity < 1 || quantity > MaxQuantity) return Fail("quantity must be a whole number from 1 to " + MaxQuantity);
 			if (!Usable(limit) || !Usable(stop) || !Usable(target)) return Fail("the limit, stop and target must be positive prices");
@@ -1578,7 +1579,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private Dictionary<string, object> CloseTrade(Account account, Dictionary<string, object> request)
 		{
 			string clientId = Text(request, "client_id");
-			if (string.IsNullOrEmpty(clientId) || clientId.Length > HistoryMaxDays) return Fail("client_id must be 1 to 40 characters");
+			if (string.IsNullOrEmpty(clientId) || clientId.Length > MaxClientIdLength) return Fail("client_id must be 1 to 40 characters");
 			double wait = Number(request, "wait_seconds");
 			// Example: a missing value gives 10, 0.2 gives 1 and 90 gives 30.
 			double seconds = double.IsNaN(wait) ? 10 : Math.Max(1, Math.Min(30, wait));
@@ -1621,7 +1622,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private Dictionary<string, object> MoveExits(Account account, Dictionary<string, object> request)
 		{
 			string clientId = Text(request, "client_id");
-			if (string.IsNullOrEmpty(clientId) || clientId.Length > HistoryMaxDays) return Fail("client_id must be 1 to 40 characters");
+			if (string.IsNullOrEmpty(clientId) || clientId.Length > MaxClientIdLength) return Fail("client_id must be 1 to 40 characters");
 			double newStop = Number(request, "stop");
 			double newTarget = Number(request, "target");
 
