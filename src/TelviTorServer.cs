@@ -313,7 +313,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				Connection connection = change.Connection;
 				ConnectOptions options = connection != null ? connection.Options : null;
-				bool probationJustEnded = false;
+				bool restored = false;
 				// Events for any other connection are ignored entirely.
 				if (IsWatched(options))
 				{
@@ -329,13 +329,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 						keeper.Observe(DateTime.UtcNow, LinkStateOf(change.Status), LinkErrorOf(change.Error, change.NativeError));
 						// Only the step into Up from a phase other than Up, Connecting or Lost counts as
 						// the connection having been restored.
-						probationJustEnded = keeper.Phase == KeeperPhase.Up
+						restored = keeper.Phase == KeeperPhase.Up
 							&& phaseBefore != KeeperPhase.Up && phaseBefore != KeeperPhase.Connecting && phaseBefore != KeeperPhase.Lost;
 						transition = keeper.Changes != before ? " -> " + keeper.Phase + ": " + keeper.LastResult : string.Empty;
 					}
 					// Called outside keeperGate; dropping series takes the seriesByName lock and
 					// writes the log.
-					if (probationJustEnded) ForgetSeries("the connection was restored");
+					if (restored) ForgetSeries("the connection was restored");
 					// Every status change and every error is logged, also when the keeper's phase stays.
 					if (change.Status != change.PreviousStatus || change.Error != ErrorCode.NoError)
 					{
@@ -1514,8 +1514,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 				account.Submit(new List<Order> { stop, target });
 				WaitFor(() => (IsAcknowledged(stop.OrderState) && IsAcknowledged(target.OrderState)) || stop.OrderState == OrderState.Rejected || target.OrderState == OrderState.Rejected || stop.OrderState == OrderState.Filled || target.OrderState == OrderState.Filled, 5);
 
-				bool exitsOnTrack = stop.OrderState == OrderState.Filled || target.OrderState == OrderState.Filled;
-				if (!exitsOnTrack && (!IsAcknowledged(stop.OrderState) || !IsAcknowledged(target.OrderState)))
+				bool exitFilledFast = stop.OrderState == OrderState.Filled || target.OrderState == OrderState.Filled;
+				if (!exitFilledFast && (!IsAcknowledged(stop.OrderState) || !IsAcknowledged(target.OrderState)))
 				{
 					// A protective order that did not take leaves the position exposed, so the safe move
 					// is to go flat rather than leave an unprotected fill behind.
@@ -1524,7 +1524,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 					Note(pending.ClientId + ": limit exits failed (stop " + stop.OrderState + ", target " + target.OrderState + "), flat afterwards: " + IsFlat(account, instrument));
 					return;
 				}
-				Note(pending.ClientId + ": limit filled " + qty + ", exits " + (exitsOnTrack ? "already filled" : "working"));
+				Note(pending.ClientId + ": limit filled " + qty + ", exits " + (exitFilledFast ? "already filled" : "working"));
 			}
 			catch (Exception ex)
 			{
