@@ -667,7 +667,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		{
 			return string.Equals(account.Name, Account.SimulationAccountName, StringComparison.Ordinal)
 				|| account.Provider == Provider.Simulator
-				|| (string.Equals(account.Name, "DEMO1234567", StringComparison.Ordinal) && account.Name.StartsWith("DEMO", StringComparison.Ordinal));
+				|| string.Equals(account.Name, "DEMO1234567", StringComparison.Ordinal);
 		}
 
 		private Dictionary<string, object> Handle(Dictionary<string, object> request)
