@@ -86,7 +86,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// while it still waits for the port.
 				AppDomain.CurrentDomain.SetData(HandoverKey, (Action) current.Stop);
 				// A background thread, so it never keeps the process alive at shutdown.
-				new System.Threading.Thread(current.AcceptLoop) { IsBackground = true, Name = "TelviTor" }.Start();
+				new Thread(current.AcceptLoop) { IsBackground = true, Name = "TelviTor" }.Start();
 				current.StartKeeper();
 			}
 		}
@@ -457,7 +457,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			{
 				// InvokeAsync returns at once. The outcome reaches the keeper through the status
 				// events, or through Failed if Connect throws.
-				NinjaTrader.Core.Globals.MainThreadDispatcher.InvokeAsync(() =>
+				Globals.MainThreadDispatcher.InvokeAsync(() =>
 				{
 					try
 					{
@@ -492,7 +492,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			Note("auto-reconnect: disconnecting the \"" + WatchedConnection + "\" connection that has not recovered");
 			try
 			{
-				NinjaTrader.Core.Globals.MainThreadDispatcher.InvokeAsync(() =>
+				Globals.MainThreadDispatcher.InvokeAsync(() =>
 				{
 					try { live.Disconnect(); }
 					catch (Exception ex) { Note("auto-reconnect: Disconnect threw " + ex.GetType().Name + ": " + ex.Message); }
