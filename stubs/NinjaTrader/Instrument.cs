@@ -105,7 +105,8 @@ namespace NinjaTrader.Cbi
 		{
 			MarketData.Last = new MarketDataEventArgs { Price = price, Time = time };
 			MarketData.Bid = new MarketDataEventArgs { Price = price, Time = time };
-			MarketData.Ask = new MarketDataEventArgs { Price = price + MasterInstrument.TickSize, Time = time };
+			// Rounded, so the ask lands on the grid (74.29 + 0.01 would be 74.30000000000001) and a limit at it fills.
+			MarketData.Ask = new MarketDataEventArgs { Price = Math.Round(price + MasterInstrument.TickSize, 10), Time = time };
 		}
 
 		/// <summary>A trade at this price now: moves the market, builds the minute bar, updates every live bars request and fills the working orders it crosses.</summary>
